@@ -1,0 +1,24 @@
+using Celeste.Mod.ZalrotraHelper;
+using Celeste.Mod.Entities;
+using Monocle;
+
+namespace Celeste.Mod.FenviZo {
+
+    [CustomEvent("ZalrotrasDSides/UnderstandingEvent")]
+    class UnderstandingEvent : Entity {
+
+        public UnderstandingEvent() { }
+
+        public override void Added(Scene scene) {
+            base.Added(scene);
+            Level level = scene as Level;
+            // Flag is checked and set on add, so the cutscene plays once per level session even if
+            // it is skipped.
+            if (!ZalrotraHelper.ZalrotraHelper.CheckLevelFlag(level, UnderstandingCutscene.CutsceneFlag)) {
+                UnderstandingCutscene cutscene = new UnderstandingCutscene();
+                scene.Add(cutscene);
+                ZalrotraHelper.ZalrotraHelper.SetLevelFlag(level, UnderstandingCutscene.CutsceneFlag);
+            }
+        }
+    }
+}

@@ -26,6 +26,11 @@ namespace Celeste.Mod.FenviZo {
             Vector2 badelineBasePosition;
             BadelineBoss badeline;
 
+            public override void OnBegin(Level level) {
+                FenviZo.CutsceneDummify(level.Tracker.GetEntity<Player>());
+                Add(new Coroutine(Routine(level)));
+            }
+
             private IEnumerator Routine(Level level) {
                 Player p = level.Tracker.GetEntity<Player>();
                 // The target x is measured from the room's left edge, so it does not depend on

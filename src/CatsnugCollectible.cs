@@ -142,7 +142,7 @@ namespace Celeste.Mod.FenviZo
                 }
 
                 MiniTextbox mini = new MiniTextbox("zalrotras_dsides_finale_hidden_catsnug");
-                FieldInfo text_field = ZalrotraHelper.ZalrotraHelper.getField(mini, "text");
+                FieldInfo text_field = FenviZo.getField(mini, "text");
                 float width = 112f;
                 // The message text is replaced through reflection. The wrap width is 1688 - 112 -
                 // 32 = 1544.
@@ -152,7 +152,7 @@ namespace Celeste.Mod.FenviZo
                 // The reward is only given when the collected count exactly matches the map total.
                 bool all_found = (col.Count == total_catsnugs);
                 if (all_found) {
-                    ZalrotraHelper.ZalrotraHelper.SetLevelFlag(level, "LastCatsnugFound");
+                    FenviZo.SetLevelFlag(level, "LastCatsnugFound");
                     
                     EntityData data = new EntityData();
                     data.Values = new Dictionary<string, object>();

@@ -19,7 +19,7 @@ namespace Celeste.Mod.FenviZo {
         public static MTexture linkTexture = GFX.Game["decals/zalrotra/chain_link"];
         public static Image linkImage = new Image(linkTexture);
         public float kinkTime;
-        public int linkHitIndex;
+        public int linkHitIndex = -1;
         public int linkCount;
         public int hitsRemaining;
         private EventInstance hit1sfx;

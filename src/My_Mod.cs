@@ -1,6 +1,7 @@
 using System;
 using Celeste;
 using Celeste.Mod;
+using Monocle;
 
 namespace Celeste.Mod.FenviZo {
     /// <summary>

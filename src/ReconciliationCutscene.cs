@@ -19,6 +19,13 @@ namespace Celeste.Mod.FenviZo {
 
         public ReconciliationCutscene(bool fadeInOnSkip = true, bool endingChapterAfter = false) : base(fadeInOnSkip, endingChapterAfter) { }
 
+        public override void OnBegin(Level level) {
+            FenviZo.CutsceneDummify(level.Tracker.GetEntity<Player>());
+            badelineBasePosition = new Vector2(level.Bounds.Left + 280, level.Bounds.Bottom - 100);
+            level.Add(dummy = new BadelineDummy(badelineBasePosition));
+            Add(new Coroutine(Routine(level)));
+        }
+
         IEnumerator Routine(Level level) {
             Player player = level.Tracker.GetEntity<Player>();
             // Target is 232 pixels right of the room's left edge.
@@ -32,8 +39,7 @@ namespace Celeste.Mod.FenviZo {
             player.StateMachine.Locked = false;
             player.ForceCameraUpdate = false;
             
-            // dummy is never assigned in this class, so OnEnd relies on it being set before the
-            // cutscene ends.
+            // OnBegin placed the dummy where the boost appears.
             dummy.Vanish();
             Input.Rumble(RumbleStrength.Medium, RumbleLength.Medium);
             level.Remove(dummy);

@@ -42,7 +42,7 @@ namespace Celeste.Mod.FenviZo {
             player.X = (int)player.X;
             player.Y = (int)player.Y;
             level.Camera.Position = player.CameraTarget;
-            ZalrotraHelper.ZalrotraHelper.SetLevelFlag(level, CutsceneFlag);
+            FenviZo.SetLevelFlag(level, CutsceneFlag);
         }
 
 

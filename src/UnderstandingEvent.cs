@@ -14,10 +14,10 @@ namespace Celeste.Mod.FenviZo {
             Level level = scene as Level;
             // Flag is checked and set on add, so the cutscene plays once per level session even if
             // it is skipped.
-            if (!ZalrotraHelper.ZalrotraHelper.CheckLevelFlag(level, UnderstandingCutscene.CutsceneFlag)) {
+            if (!FenviZo.CheckLevelFlag(level, UnderstandingCutscene.CutsceneFlag)) {
                 UnderstandingCutscene cutscene = new UnderstandingCutscene();
                 scene.Add(cutscene);
-                ZalrotraHelper.ZalrotraHelper.SetLevelFlag(level, UnderstandingCutscene.CutsceneFlag);
+                FenviZo.SetLevelFlag(level, UnderstandingCutscene.CutsceneFlag);
             }
         }
     }

@@ -27,6 +27,7 @@ namespace Celeste.Mod.FenviZo {
         public Player player;
         ZalrotraHelper.BadelineBoss badeline;
         float fade;
+        bool invBefore;
         public BadelineBlocksChainCutscene(bool fadeInOnSkip = true, bool endingChapterAfter = false) : base (fadeInOnSkip, endingChapterAfter) {
             // has to be A LOT lower because platform is higher
             this.Depth = -1000000; 
@@ -35,6 +36,7 @@ namespace Celeste.Mod.FenviZo {
         public override void OnBegin(Level level) {
             player = level.Tracker.GetEntity<Player>();
             FenviZo.CutsceneDummify(player);
+            invBefore = SaveData.Instance.Assists.Invincible;
             player.DummyAutoAnimate = false;
             player.DummyGravity = false;
             FieldInfo detachedField = FenviZo.getField(player, "varJumpTimer");
@@ -67,9 +69,8 @@ namespace Celeste.Mod.FenviZo {
             badeline = new BadelineBoss(player.Position + Vector2.UnitX * 8, new Vector2[0], 0, true, false, "", "", false);
             Scene.Add(badeline);
             l.ResetZoom();
-            // Invincibility is forced while the boss knocks the player back. The previous value is
-            // restored once the player lands.
-            bool invBefore = SaveData.Instance.Assists.Invincible;
+            // Invincibility is forced while the boss knocks the player back. The previous value,
+            // kept in OnBegin, is restored once the player lands, or in OnEnd when skipped.
             SaveData.Instance.Assists.Invincible = true;
             player.DummyAutoAnimate = true;
             player.DummyGravity = true;
@@ -123,6 +124,7 @@ namespace Celeste.Mod.FenviZo {
         public override void OnEnd(Level level) {
             // Refills the dash to exactly one before the player regains control.
             level.Session.Inventory.Dashes = 1;
+            SaveData.Instance.Assists.Invincible = invBefore;
             player.StateMachine.Locked = false;
             player.ForceCameraUpdate = false;
             player.Depth = 0;

@@ -83,6 +83,17 @@ public class RuleTests {
     }
 
     [Fact]
+    public void SkippingTheKnockBackRestoresInvincibilityAndStillTeleports() {
+        Host host = Map(Room("a-00", Event("BadelineBlocksChainEvent")) + "," + Room("c07r03", x: 400),
+            """ "input": [ { "frame": 300, "skip": true } ], """).Frames(290);
+        Assert.True(SaveData.Instance.Assists.Invincible);
+        host.Frames(12);
+        Assert.False(SaveData.Instance.Assists.Invincible);
+        Assert.Equal("c07r03", host.Level.Session.Level);
+        Assert.Equal(1f, Engine.TimeRate);
+    }
+
+    [Fact]
     public void HelpersModuloDashStrawberryAndReflection() {
         Host host = Map(Room("a-00"), """ "save": { "strawberries": ["a-00:449"] }, """).Frames(1);
         Assert.Equal(3f, FenviZo.Mod(-1f, 4f));

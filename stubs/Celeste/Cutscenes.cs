@@ -14,13 +14,9 @@ using Monocle;
 namespace Celeste {
     public abstract class CutsceneEntity : Entity {
         public bool WasSkipped, Running;
-        public bool FadeInOnSkip, EndingChapterAfter;
         public Level Level;
 
-        public CutsceneEntity(bool fadeInOnSkip = true, bool endingChapterAfter = false) {
-            FadeInOnSkip = fadeInOnSkip;
-            EndingChapterAfter = endingChapterAfter;
-        }
+        public CutsceneEntity(bool fadeInOnSkip = true, bool endingChapterAfter = false) { }
 
         public override void Added(Scene scene) {
             base.Added(scene);
@@ -156,9 +152,9 @@ namespace Celeste {
         public static SpriteBank SpriteBank = new SpriteBank();
     }
 
-    public enum RumbleStrength { Light, Medium, Strong }
+    public enum RumbleStrength { Light, Medium }
 
-    public enum RumbleLength { Short, Medium, Long }
+    public enum RumbleLength { Short, Medium }
 
     public static class Input {
         public static Vector2? Dash;
@@ -181,11 +177,11 @@ namespace Celeste {
 }
 
 namespace FMOD {
-    public enum RESULT { OK, ERR_INVALID_HANDLE }
+    public enum RESULT { OK }
 }
 
 namespace FMOD.Studio {
-    public enum PLAYBACK_STATE { PLAYING, SUSTAINING, STOPPED, STARTING, STOPPING }
+    public enum PLAYBACK_STATE { PLAYING, STOPPED }
 
     public class EventInstance {
         private string path;

@@ -163,9 +163,14 @@ namespace Celeste {
         }
 
         public void SkipCutscene() {
-            if (PauseLock) {
-                return;
+            if (!PauseLock) {
+                Entity wipe = new Entity();
+                wipe.Add(new Coroutine(Skip(wipe)));
+                Add(wipe);
             }
+        }
+
+        private IEnumerator Skip(Entity wipe) {
             foreach (Textbox textbox in Tracker.GetEntities<Textbox>()) {
                 textbox.Close();
             }
@@ -174,6 +179,8 @@ namespace Celeste {
                 cutscene.WasSkipped = true;
                 cutscene.EndCutscene(this);
             }
+            wipe.RemoveSelf();
+            yield break;
         }
 
         public void ZoomSnap(Vector2 screenSpaceFocusPoint, float zoom) {

@@ -393,8 +393,8 @@ namespace Monocle {
     }
 
     public class ParticleType {
-        public enum ColorModes { Static, Choose, Blink, Fade }
-        public enum FadeModes { None, Linear, Late, InAndOut }
+        public enum ColorModes { Blink }
+        public enum FadeModes { Late }
 
         public Color Color, Color2;
         public ColorModes ColorMode;

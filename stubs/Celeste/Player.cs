@@ -10,7 +10,7 @@ using Monocle;
 namespace Celeste {
     public enum Facings { Left = -1, Right = 1 }
 
-    public enum DashCollisionResults { NormalCollision, Rebound, Bounce, Ignore }
+    public enum DashCollisionResults { NormalCollision }
 
     public class Player : Entity {
         public enum IntroTypes { None, Respawn, Fall }
@@ -258,10 +258,9 @@ namespace Celeste {
     }
 
     public class BloomPoint : GraphicsComponent {
-        public float Alpha, Radius;
+        public float Radius;
 
         public BloomPoint(float alpha, float radius) {
-            Alpha = alpha;
             Radius = radius;
         }
     }

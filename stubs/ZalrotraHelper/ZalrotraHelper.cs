@@ -124,11 +124,7 @@ namespace Celeste.Mod.ZalrotraHelper {
     public class BoostRefill : Entity {
         public enum BoostType { Boost }
 
-        public BoostType Type;
-
-        public BoostRefill(BoostType type, Vector2 position) : base(position) {
-            Type = type;
-        }
+        public BoostRefill(BoostType type, Vector2 position) : base(position) { }
     }
 
     public class GlitchEffect : Entity {

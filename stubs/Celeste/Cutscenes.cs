@@ -60,6 +60,7 @@ namespace Celeste {
     }
 
     public class Textbox : Entity {
+        private static Regex triggerMarker = new Regex(@"\{trigger (\d+)[^}]*\}");
         public bool Opened = true;
         public bool Confirmed;
         public int Waiting;
@@ -76,11 +77,11 @@ namespace Celeste {
 
         private IEnumerator Run() {
             foreach (string page in Dialog.Get(dialog).Split('\n').Where(p => p.Trim() != "")) {
-                string text = Regex.Replace(page, @"\{trigger \d+[^}]*\}", "").Trim();
+                string text = triggerMarker.Replace(page, "").Trim();
                 if (text != "") {
                     Engine.Report($"textbox {dialog}: {text}");
                 }
-                foreach (Match trigger in Regex.Matches(page, @"\{trigger (\d+)[^}]*\}")) {
+                foreach (Match trigger in triggerMarker.Matches(page)) {
                     int index = int.Parse(trigger.Groups[1].Value);
                     Engine.Report($"textbox {dialog}: trigger {index}");
                     if (index < events.Length && events[index] != null) {

@@ -94,7 +94,7 @@ namespace Celeste.Mod.FenviZo {
             List<DashBlock> blocks = FenviZo.entitiesOfType<DashBlock>(SceneAs<Level>());
             // Breaks every dash block in the room, pushing each one away from the cutscene
             // entity's position.
-            blocks.ForEach(x => x.Break(Position, Position - x.Position, true, false));
+            blocks.ForEach(x => x.Break(Position, x.Position - Position, true, false));
             // Slow motion at 0.2 speed for the waits that follow. It is reset to 1 here and again
             // in OnEnd, because a skip would bypass the reset here.
             Engine.TimeRate = 0.2f;

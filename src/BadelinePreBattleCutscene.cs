@@ -69,6 +69,7 @@ namespace Celeste.Mod.FenviZo {
                 Player player = level.Tracker.GetEntity<Player>();
                 badeline = new BadelineBoss(player.Position + new Vector2(12f, -6f), new Vector2[0], 1, true, false, "", "", false);
                 level.Add(badeline);
+                badelineBasePosition = badeline.Position;
                 // The boss takes the place of the dummy. The dummy field is never assigned in the
                 // shown code.
                 level.Remove(dummy);
@@ -79,8 +80,7 @@ namespace Celeste.Mod.FenviZo {
             }
 
             private IEnumerator BadelineBecomesMonster() {
-                // badelineBasePosition is never assigned in the shown code, so it holds its
-                // default value here.
+                // Puts the boss back where it appeared.
                 badeline.Position = badelineBasePosition;
                 SceneAs<Level>().Add(glitcher = new GlitchEffect(GlitchEffect.Duration.Short, true));
                 glitcher.Invoke();

@@ -12,11 +12,11 @@ namespace Celeste.Mod.FenviZo
 
         /// <summary>
         /// Adds the cutscene at most once per room and flag pair, then marks that pair so
-        /// re-entering the room does not replay it.
+        /// re-entering the room does not replay it. A null flag adds it every time.
         /// </summary>
         public static void AddCutscene(Level level, CutsceneEntity cutscene, String flag)
         {
-            if (flag == null) { level.Add(cutscene); }
+            if (flag == null) { level.Add(cutscene); return; }
             if (!CheckLevelFlag(level, flag))
             {
                 level.Add(cutscene);

@@ -21,7 +21,7 @@ namespace Celeste.Mod.FenviZo {
         public float kinkTime;
         public int linkHitIndex = -1;
         public int linkCount;
-        public int hitsRemaining;
+        public int hitsRemaining = 2;
         private EventInstance hit1sfx;
 
         public FinaleChain(Vector2 position, int height) : base(position, linkImage.Width, height, false) {
@@ -321,20 +321,19 @@ namespace Celeste.Mod.FenviZo {
             Scene.Add(badeline = new BadelineDummy(boosterPos + new Vector2(-64, 56)));
             yield return 0.25f;
             // Steps of 3 give seven copies (i = 0 to 18) on a 4-pixel circle, 54 degrees apart;
-            // the field keeps only the last one added.
+            // the field keeps only the last one added, and every copy vanishes together.
             for (int i = 0; i < 20; i += 3) {
                 Scene.Add(badeline = new BadelineDummy(boosterPos + new Vector2(0, 48) + Calc.AngleToVector(i / 20f * 6.28318548f, 4f)));
             }
             Scene.Add(badeline = new BadelineDummy(boosterPos + new Vector2(+64, 56)));
-            // The field now holds the right-hand copy, so only it turns toward the player, and it
-            // is the one BadelineVanishes removes.
+            // The field now holds the right-hand copy, so only it turns toward the player.
             badeline.Sprite.Scale.X = player.X > badeline.X ? 1 : -1;
             yield return player.DummyWalkTo(boosterPos.X - 12, false, 0.5f, false);
             yield return 0.8f;
         }
         private IEnumerator BadelineVanishes() {
             yield return 0.5f;
-            badeline.Vanish();
+            Scene.Entities.FindAll<BadelineDummy>().ForEach(copy => copy.Vanish());
             Input.Rumble(RumbleStrength.Light, RumbleLength.Medium);
             badeline = null;
             yield return 0.8f;
@@ -363,7 +362,7 @@ namespace Celeste.Mod.FenviZo {
             player.X = (int) player.X;
             player.Y = (int) player.Y;
             if (badeline != null) {
-                badeline.RemoveSelf();
+                level.Entities.FindAll<BadelineDummy>().ForEach(copy => copy.RemoveSelf());
             }
             // A skip leaves the camera where it was, so it jumps to the player's camera target.
             if (WasSkipped) {

@@ -41,20 +41,21 @@ public class JobTests {
     [InlineData("ZalrotraHelper/ShieldedGoldenBerry", true, true, false, "gold00")]
     [InlineData("ZalrotraHelper/ShieldedGoldenBerry", false, true, true, "gold00")]
     [InlineData("strawberry", false, false, false, "end00")]
-    public void FinaleChainBreaksOnADashAndRecordsTheCarriedBerry(string berry, bool bronze, bool bronzeFlag, bool goldenFlag, string room) {
+    public void FinaleChainBreaksOnTheSecondDashAndRecordsTheCarriedBerry(string berry, bool bronze, bool bronzeFlag, bool goldenFlag, string room) {
         string entities = $$"""
             { "name": "ZalrotrasDSides/FinaleChain", "id": 1, "x": 70, "y": 40, "width": 8, "height": 160 },
             { "name": "{{berry}}", "id": 5, "x": 40, "y": 170, "bronze": {{bronze.ToString().ToLower()}} }
             """;
         Host host = Map(Room("a-00", entities) + "," + Room("gold00", x: 400) + "," + Room("end00", x: 800),
-            """ "input": [ { "frame": 0, "carry": 5 }, { "frame": 20, "dash": [1, 0] } ], """).Frames(20);
+            """ "input": [ { "frame": 0, "carry": 5 }, { "frame": 20, "dash": [1, 0] }, { "frame": 40, "dash": [1, 0] } ], """).Frames(20);
         FinaleChain chain = host.Level.Tracker.GetEntity<FinaleChain>();
         Assert.Equal(-1, chain.linkHitIndex);
         Assert.All(Draw.Calls.Where(c => c.Contains("chain_link")), c => Assert.Contains("at (70, ", c));
         host.Frames(10);
         Assert.Equal((184 - 40) / 8, chain.linkHitIndex);
-        Assert.Equal(1, Count("fusebox_hit_2"));
+        Assert.Equal((1, 0), (Count("fusebox_hit_1"), Count("fusebox_hit_2")));
         host.Frames(300);
+        Assert.Equal(1, Count("fusebox_hit_2"));
         Assert.Equal(room, host.Level.Session.Level);
         Assert.Equal(bronzeFlag, FenviZo.SaveDataInstance.FinaleBronzeFlag);
         Assert.Equal(goldenFlag, FenviZo.SaveDataInstance.FinaleGoldenFlag);
@@ -78,7 +79,8 @@ public class JobTests {
         Assert.Equal(new Vector2(168, 56), boost.Position);
         Assert.NotEqual(0, boost.Tag & Tags.Global);
         Assert.True(host.Level.Session.GetFlag("switches_a-00"));
-        Assert.Equal(1, Count("sound event:/char/badeline/disappear"));
+        Assert.Equal(9, Count("sound event:/char/badeline/disappear"));
+        Assert.Empty(host.Level.Tracker.GetEntities<BadelineDummy>());
         Assert.Equal(Player.StNormal, host.Player.StateMachine.State);
     }
 
@@ -145,7 +147,9 @@ public class JobTests {
 
     [Fact]
     public void BadelinePreBattleGlitchesTheTilesFourTimesThenTeleports() {
-        Host host = Map(Room("a-00", Event("BadelinePreBattle"), tiles: "0000\\n1111") + "," + Room("c13r01", x: 400)).Frames(400);
+        Host host = Map(Room("a-00", Event("BadelinePreBattle"), tiles: "0000\\n1111") + "," + Room("c13r01", x: 400)).Frames(280);
+        Assert.Equal(new Vector2(124, 178), host.Level.Tracker.GetEntity<BadelineBoss>().Position);
+        host.Frames(120);
         Assert.Equal(["m", "E", "A", "w"], Lines.Where(l => l.Contains("foreground tiles")).Select(l => l[^1..]));
         Assert.Equal("0000\nwwww", host.Level.Session.MapData.Get("a-00").Solids);
         Assert.Single(new[] { "sg_sea", "sg_core", "sg_summit", "sg_temple", "sg_summit2" }, host.Level.Session.GetFlag);

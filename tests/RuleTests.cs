@@ -75,10 +75,11 @@ public class RuleTests {
     [Fact]
     public void SkippingTheRememberedCutsceneSnapsTheCameraAndLeavesTheBoost() {
         string room = Room("a-00", Event("FinaleRememberedCutsceneManager")).Replace("\"width\": 320", "\"width\": 640");
-        Host host = Map(room, """ "input": [ { "frame": 150, "skip": true } ], """).Frames(152);
+        Host host = Map(room, """ "input": [ { "frame": 300, "skip": true } ], """).Frames(302);
         Assert.Equal(host.Player.CameraTarget, host.Level.Camera.Position);
         Assert.NotEqual(Vector2.Zero, host.Level.Camera.Position);
         Assert.Single(host.Level.Tracker.GetEntities<BadelineBoost>());
+        Assert.Empty(host.Level.Tracker.GetEntities<BadelineDummy>());
         Assert.Equal(Player.StNormal, host.Player.StateMachine.State);
     }
 

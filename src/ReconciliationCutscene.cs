@@ -44,7 +44,7 @@ namespace Celeste.Mod.FenviZo {
             Input.Rumble(RumbleStrength.Medium, RumbleLength.Medium);
             level.Remove(dummy);
             // Only creates the boost if one is not already set, so ending twice does not add two.
-            if (booster == null) level.Add(booster = FinaleRememberedCutscene.CreateBadelineBoost(new Vector2(level.Bounds.Left + 280, level.Bounds.Bottom - 100)));
+            if (booster == null) level.Add(booster = FinaleRememberedCutscene.CreateBadelineBoost(badelineBasePosition));
             player.Depth = 0;
             player.Active = true;
             player.Visible = true;

@@ -119,7 +119,7 @@ namespace Monocle {
         }
 
         public List<T> GetEntities<T>() where T : Entity {
-            return scene.Entities.OfType<T>().ToList();
+            return scene.Entities.FindAll<T>();
         }
 
         public List<T> GetComponents<T>() where T : Component {

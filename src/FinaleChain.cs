@@ -294,7 +294,7 @@ namespace Celeste.Mod.FenviZo {
         }
         public override void OnBegin(Level level) {
             player = level.Tracker.GetEntity<Player>();
-            player.StateMachine.State = 11;
+            player.StateMachine.State = Player.StDummy;
             Switch.SetLevelFlag(level);
             Add(new Coroutine(Cutscene(level)));
         }
@@ -323,7 +323,7 @@ namespace Celeste.Mod.FenviZo {
             // Steps of 3 give seven copies (i = 0 to 18) on a 4-pixel circle, 54 degrees apart;
             // the field keeps only the last one added, and every copy vanishes together.
             for (int i = 0; i < 20; i += 3) {
-                Scene.Add(badeline = new BadelineDummy(boosterPos + new Vector2(0, 48) + Calc.AngleToVector(i / 20f * 6.28318548f, 4f)));
+                Scene.Add(badeline = new BadelineDummy(boosterPos + new Vector2(0, 48) + Calc.AngleToVector(i / 20f * MathHelper.TwoPi, 4f)));
             }
             Scene.Add(badeline = new BadelineDummy(boosterPos + new Vector2(+64, 56)));
             // The field now holds the right-hand copy, so only it turns toward the player.
@@ -357,7 +357,7 @@ namespace Celeste.Mod.FenviZo {
             player.Depth = 0;
             player.Active = true;
             player.Visible = true;
-            player.StateMachine.State = 0;
+            player.StateMachine.State = Player.StNormal;
             // Snaps the player to whole pixels after the scripted walks.
             player.X = (int) player.X;
             player.Y = (int) player.Y;

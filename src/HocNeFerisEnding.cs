@@ -208,8 +208,8 @@ class HocNeFerisEnding : CutsceneEntity {
 
         int sectionEnd = musicStartEnd;
 
-        // Same value as musicStartEnd; the pictures only start breaking once the music reaches it.
-        while (ZalrotraHelper.ZalrotraHelper.GetMusicTime(music) < 28800) {
+        // The pictures only start breaking once the music reaches musicStartEnd.
+        while (ZalrotraHelper.ZalrotraHelper.GetMusicTime(music) < musicStartEnd) {
             yield return null;
         }
 
@@ -249,7 +249,7 @@ class HocNeFerisEnding : CutsceneEntity {
         // Covers skipping, where the music may still be playing.
         if (music != null) Audio.Stop(music);
         ZalrotraHelper.ZalrotraHelper.Teleport(level, player, "c09r01b", new Vector2(152, 136), Player.IntroTypes.None);
-        FenviZo.SetLevelFlag(level, "HocNeFerisEnding", true);
+        FenviZo.SetLevelFlag(level, HocNeFerisEndingEvent.flag, true);
     }
 
     #region Breaking Pieces of Image

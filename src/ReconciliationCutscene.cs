@@ -48,8 +48,7 @@ namespace Celeste.Mod.FenviZo {
             player.Depth = 0;
             player.Active = true;
             player.Visible = true;
-            // State 0 is used here where the other cutscenes use Player.StNormal.
-            player.StateMachine.State = 0;
+            player.StateMachine.State = Player.StNormal;
             player.X = (int)player.X;
             player.Y = (int)player.Y;
             level.Camera.Position = player.CameraTarget;

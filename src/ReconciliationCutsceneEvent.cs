@@ -11,7 +11,7 @@ namespace Celeste.Mod.FenviZo {
         public override void Added(Scene scene) {
             base.Added(scene);
             // Started through AddCutscene with the same flag that the cutscene sets in OnEnd.
-            FenviZo.AddCutscene(scene as Level, new ReconciliationCutscene(true, false), "ReconciliationCutsceneFlag");
+            FenviZo.AddCutscene(scene as Level, new ReconciliationCutscene(true, false), ReconciliationCutscene.CutsceneFlag);
         }
     }
 

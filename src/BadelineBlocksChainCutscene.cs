@@ -4,7 +4,6 @@ using Monocle;
 using FMOD.Studio;
 using System.Collections;
 using Celeste.Mod.Entities;
-using System.Reflection;
 using Celeste.Mod.ZalrotraHelper;
 using System.Collections.Generic;
 
@@ -39,8 +38,7 @@ namespace Celeste.Mod.FenviZo {
             invBefore = SaveData.Instance.Assists.Invincible;
             player.DummyAutoAnimate = false;
             player.DummyGravity = false;
-            FieldInfo detachedField = FenviZo.getField(player, "varJumpTimer");
-            detachedField.SetValue(player, 0f);
+            FenviZo.getField(player, "varJumpTimer").SetValue(player, 0f);
             Add(new Coroutine(Cutscene(level)));
         }
 
@@ -131,8 +129,8 @@ namespace Celeste.Mod.FenviZo {
             player.Active = true;
             player.Visible = true;
             player.StateMachine.State = Player.StNormal;
-            player.X = (float)(int)player.X;
-            player.Y = (float)(int)player.Y;
+            player.X = (int)player.X;
+            player.Y = (int)player.Y;
             level.Camera.Position = player.CameraTarget;
             Engine.TimeRate = 1f;
 

@@ -77,8 +77,8 @@ namespace Celeste.Mod.FenviZo {
             player.Active = true;
             player.Visible = true;
             player.StateMachine.State = Player.StNormal;
-            player.X = (float)(int)player.X;
-            player.Y = (float)(int)player.Y;
+            player.X = (int)player.X;
+            player.Y = (int)player.Y;
             // Removes the dummy if the cutscene was skipped before it vanished.
             if (badeline != null) { badeline.RemoveSelf(); }
             level.Camera.Position = player.CameraTarget;

@@ -1,7 +1,6 @@
 using Celeste.Mod.Entities;
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using Monocle;
 using Microsoft.Xna.Framework;
 using Celeste.Mod;
@@ -116,11 +115,8 @@ namespace Celeste.Mod.FenviZo
 
             Dictionary<string, List<string>> coldic = ZalrotraHelper.ZalrotraHelper.Session.collectibles;
 
-            List<string> col; 
             // Without a group entry, no message and no reward are shown.
-            bool is_set = coldic.TryGetValue(group_name, out col);
-
-            if (is_set) {
+            if (coldic.TryGetValue(group_name, out List<string> col)) {
                 int total_catsnugs = CatsnugsInMap(level);
                 String message = "";
                 if (alr) {
@@ -142,16 +138,14 @@ namespace Celeste.Mod.FenviZo
                 }
 
                 MiniTextbox mini = new MiniTextbox("zalrotras_dsides_finale_hidden_catsnug");
-                FieldInfo text_field = FenviZo.getField(mini, "text");
                 float width = 112f;
                 // The message text is replaced through reflection. The wrap width is 1688 - 112 -
                 // 32 = 1544.
-                text_field.SetValue(mini, FancyText.Parse(message, (int)(1688f - width - 32f), 2, 1f, null, null));
+                FenviZo.getField(mini, "text").SetValue(mini, FancyText.Parse(message, (int)(1688f - width - 32f), 2, 1f, null, null));
                 level.Add(mini);
 
                 // The reward is only given when the collected count exactly matches the map total.
-                bool all_found = (col.Count == total_catsnugs);
-                if (all_found) {
+                if (col.Count == total_catsnugs) {
                     FenviZo.SetLevelFlag(level, "LastCatsnugFound");
                     
                     EntityData data = new EntityData();

@@ -20,8 +20,7 @@ namespace Celeste.Mod.FenviZo {
 
             // Same once-per-room rule as AddCutscene, written inline.
             if (!FenviZo.CheckLevelFlag(level, FakeHeartCutscene.CutsceneFlag)) {
-                FakeHeartCutscene cs = new FakeHeartCutscene();
-                level.Add(cs);
+                level.Add(new FakeHeartCutscene());
                 FenviZo.SetLevelFlag(level, FakeHeartCutscene.CutsceneFlag);
             }
         }
@@ -72,8 +71,8 @@ namespace Celeste.Mod.FenviZo {
             player.Active = true;
             player.Visible = true;
             player.StateMachine.State = Player.StNormal;
-            player.X = (float)(int)player.X;
-            player.Y = (float)(int)player.Y;
+            player.X = (int)player.X;
+            player.Y = (int)player.Y;
             level.Camera.Position = player.CameraTarget;
 
             FenviZo.SetLevelFlag(level, CutsceneFlag);

@@ -57,8 +57,8 @@ namespace Celeste.Mod.FenviZo
             player.Visible = true;
             player.StateMachine.State = Player.StNormal;
             // Casting to int truncates toward zero, so 12.7 becomes 12 and -3.4 becomes -3.
-            player.X = (float)(int)player.X;
-            player.Y = (float)(int)player.Y;
+            player.X = (int)player.X;
+            player.Y = (int)player.Y;
             level.Camera.Position = player.CameraTarget;
             SetLevelFlag(level, flag);
         }

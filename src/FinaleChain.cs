@@ -270,8 +270,7 @@ namespace Celeste.Mod.FenviZo {
             // ends does not start a second one; OnEnd sets it again.
             if (!FenviZo.CheckLevelFlag(level, "RMCutsceneComplete")) {
                 // The orb sits at the room's horizontal center, 56 px below its top.
-                FinaleRememberedCutscene remcs = new FinaleRememberedCutscene(new Vector2(level.Bounds.Center.X, level.Bounds.Top + 56));
-                level.Add(remcs);
+                level.Add(new FinaleRememberedCutscene(new Vector2(level.Bounds.Center.X, level.Bounds.Top + 56)));
                 FenviZo.SetLevelFlag(level, "RMCutsceneComplete", true);
             }
         }
@@ -340,11 +339,9 @@ namespace Celeste.Mod.FenviZo {
         }
 
         public static BadelineBoost CreateBadelineBoost(Vector2 offset) {
-            Vector2[] array = new Vector2[1];
-            array[0] = offset;
             // The Global tag lets the orb survive room transitions; its single node is the spot
             // where it waits.
-            return new BadelineBoost(array, false, false, false, false, false) { Tag = (int) Tags.Global };
+            return new BadelineBoost(new Vector2[] { offset }, false, false, false, false, false) { Tag = Tags.Global };
         }
         public override void OnEnd(Level level) {
             player.StateMachine.Locked = false;

@@ -23,7 +23,7 @@ class HocNeFerisEnding : CutsceneEntity {
 
     public HocNeFerisEnding(bool fadeInOnSkip = true, bool endingChapterAfter = false) : base(fadeInOnSkip, endingChapterAfter) {
         textures = GetTextures();
-        Tag = (int)Tags.HUD;
+        Tag = Tags.HUD;
         Depth = 10;
     }
 
@@ -100,11 +100,7 @@ class HocNeFerisEnding : CutsceneEntity {
                 new Point(column - 1, row),
                 new Point(column, row - 1)
             };
-            points = points.FindAll((point) => {
-                bool exists = point.X < columns && point.Y < rows && point.X >= 0 && point.Y >= 0;
-                return exists;
-            });
-            return points;
+            return points.FindAll((point) => point.X < columns && point.Y < rows && point.X >= 0 && point.Y >= 0);
         };
         // A tile only spreads the break once its own wait has run out, which paces the crumble:
         // each step outward costs 0.02 to 0.04 seconds.
@@ -140,7 +136,7 @@ class HocNeFerisEnding : CutsceneEntity {
         base.Render();
         Color color = Color.Black;
         if (music != null) {
-            global::FMOD.RESULT result = music.getPlaybackState(out PLAYBACK_STATE playbackState);
+            FMOD.RESULT result = music.getPlaybackState(out PLAYBACK_STATE playbackState);
             bool done = result == FMOD.RESULT.OK && playbackState == PLAYBACK_STATE.STOPPED;
             if (done) {
                 color = Color.Purple;
@@ -152,7 +148,7 @@ class HocNeFerisEnding : CutsceneEntity {
                 if (time < musicStartEnd - (musicSectionLength * 2)) {
                     color = Color.Black;
                 } else if (time < musicStartEnd) {
-                    float percentage = (float)(musicStartEnd - time) / ((float)musicSectionLength * 2);
+                    float percentage = (float)(musicStartEnd - time) / (musicSectionLength * 2);
                     color = Color.Lerp(Color.Purple, Color.Black, percentage);
                 } else {
                     color = Color.Purple;
@@ -270,7 +266,7 @@ class HocNeFerisEnding : CutsceneEntity {
             image = tex;
             this.position = position;
             Depth = -10000;
-            Tag = (int)Tags.HUD;
+            Tag = Tags.HUD;
         }
         
         public void BeginBreak() {

@@ -18,8 +18,7 @@ namespace Celeste.Mod.FenviZo {
             // The flag is set as soon as the cutscene is added, so a death or skip before the end
             // will not replay it.
             if (!FenviZo.CheckLevelFlag(level, SummitFCutscene.CutsceneFlag)) {
-                SummitFCutscene cutscene = new SummitFCutscene();
-                scene.Add(cutscene);
+                scene.Add(new SummitFCutscene());
                 FenviZo.SetLevelFlag(level, SummitFCutscene.CutsceneFlag, true);
             }
         }
@@ -72,10 +71,8 @@ namespace Celeste.Mod.FenviZo {
 
         public void SpawnBoostRefill() {
             Level level = SceneAs<Level>();
-            Vector2 refillPos = new Vector2();
-            refillPos.X = level.Bounds.Center.X;
             // Placed 120 pixels above the room's bottom edge at the horizontal centre.
-            refillPos.Y = level.Bounds.Bottom - 120;
+            Vector2 refillPos = new Vector2(level.Bounds.Center.X, level.Bounds.Bottom - 120);
             boostRefill = new BoostRefill(BoostRefill.BoostType.Boost, refillPos);
             // Global tag keeps the refill alive across room transitions.
             boostRefill.Tag = Tags.Global;

@@ -15,8 +15,7 @@ namespace Celeste.Mod.FenviZo {
             // Flag is checked and set on add, so the cutscene plays once per level session even if
             // it is skipped.
             if (!FenviZo.CheckLevelFlag(level, UnderstandingCutscene.CutsceneFlag)) {
-                UnderstandingCutscene cutscene = new UnderstandingCutscene();
-                scene.Add(cutscene);
+                scene.Add(new UnderstandingCutscene());
                 FenviZo.SetLevelFlag(level, UnderstandingCutscene.CutsceneFlag);
             }
         }

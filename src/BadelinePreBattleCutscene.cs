@@ -8,10 +8,10 @@ using Celeste.Mod.ZalrotraHelper;
 
 namespace Celeste.Mod.FenviZo {
     [CustomEvent("ZalrotrasDSides/BadelinePreBattle")]
-    class BadelinePreBattleCutscene : Entity {
+    class BadelinePreBattleEvent : Entity {
         public const string CutsceneFlag = "ZalrotrasDSidesBadelinePreBattle";
 
-        public BadelinePreBattleCutscene() {
+        public BadelinePreBattleEvent() {
         }
 
         public override void Added(Scene scene) {

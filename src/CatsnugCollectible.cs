@@ -55,15 +55,15 @@ namespace Celeste.Mod.FenviZo
 
         private static int CatsnugsInMap(Level level) {
             List<string> room_names = ZalrotraHelper.ZalrotraHelper.RoomNames(level);
-            HashSet<String> total_names = new HashSet<String>();
+            HashSet<String> identifiers = new HashSet<String>();
             foreach (String room in room_names) {
                 foreach (EntityData item in level.Session.MapData.Get(room).Entities) {
                     if (item.Name == "FenviZo/CatsnugCollectible") 
-                        total_names.Add(item.Attr("identifier", ""));
+                        identifiers.Add(item.Attr("identifier", ""));
                 }
             }
 
-            return total_names.Count;
+            return identifiers.Count;
         }
 
 
@@ -104,36 +104,36 @@ namespace Celeste.Mod.FenviZo
 
         public override void OnPlayer(Player obj) {
             Level level = SceneAs<Level>();
-            // Collect returns false for an identifier that was already collected, so alr means a
-            // repeat find.
-            bool alr = !Collect();
+            // Collect returns false for an identifier that was already collected, so already_found
+            // means a repeat find.
+            bool already_found = !Collect();
             PlaySFX();
             DisappearTime = 0f;
             sine.Rate *= 4f;
             Collidable = false;
             bobspin = false;
 
-            Dictionary<string, List<string>> coldic = ZalrotraHelper.ZalrotraHelper.Session.collectibles;
+            Dictionary<string, List<string>> collectibles = ZalrotraHelper.ZalrotraHelper.Session.collectibles;
 
             // Without a group entry, no message and no reward are shown.
-            if (coldic.TryGetValue(group_name, out List<string> col)) {
+            if (collectibles.TryGetValue(group_name, out List<string> collected)) {
                 int total_catsnugs = CatsnugsInMap(level);
                 String message = "";
-                if (alr) {
+                if (already_found) {
                     message = "I have already found this catsnug!";
                 } else {
                     // The branches are checked in order, so a single-catsnug map gets its own
                     // message before the "last" check.
                     if (total_catsnugs == 1) {
                         message = "I have found the one and only... catsnug!";
-                    } else if (col.Count == total_catsnugs) {
+                    } else if (collected.Count == total_catsnugs) {
                         message = "I have found the last catsnug!";
-                    } else if (col.Count == 1) {
+                    } else if (collected.Count == 1) {
                         message = "Oh, it's a catsnug! I should try to find more! There are " + total_catsnugs + " in total.";
-                    } else if (col.Count == total_catsnugs - 1) {
-                        message = col.Count + " out of " + total_catsnugs + " catsnugs. One more to go.";
+                    } else if (collected.Count == total_catsnugs - 1) {
+                        message = collected.Count + " out of " + total_catsnugs + " catsnugs. One more to go.";
                     } else {
-                        message = "I have found " + col.Count + " out of " + total_catsnugs + " catsnugs! How many more can I find?";
+                        message = "I have found " + collected.Count + " out of " + total_catsnugs + " catsnugs! How many more can I find?";
                     }
                 }
 
@@ -145,7 +145,7 @@ namespace Celeste.Mod.FenviZo
                 level.Add(mini);
 
                 // The reward is only given when the collected count exactly matches the map total.
-                if (col.Count == total_catsnugs) {
+                if (collected.Count == total_catsnugs) {
                     FenviZo.SetLevelFlag(level, "LastCatsnugFound");
                     
                     EntityData data = new EntityData();

@@ -55,9 +55,9 @@ namespace Celeste.Mod.FenviZo {
 
 
         private IEnumerator WalkToHeart() {
-            ZalrotraHelper.HeartOfTheStorm Heart = Scene.Tracker.GetEntity<ZalrotraHelper.HeartOfTheStorm>();
+            ZalrotraHelper.HeartOfTheStorm heart = Scene.Tracker.GetEntity<ZalrotraHelper.HeartOfTheStorm>();
             // When no heart is present, the walk is skipped and the dialogue carries on.
-            if (Heart != null) yield return player.DummyWalkTo(Heart.CenterX);
+            if (heart != null) yield return player.DummyWalkTo(heart.CenterX);
             player.Facing = Facings.Right;
             yield return 1.2f;
         }

@@ -126,10 +126,10 @@ namespace Celeste.Mod.FenviZo
         /// <summary>
         /// Only finds non-public instance methods. Public methods are not matched.
         /// </summary>
-        public static object runMethod(object o, String fieldname, object[] args)
+        public static object runMethod(object o, String methodname, object[] args)
         {
             return o.GetType()
-                .GetMethod(fieldname, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(o, args);
+                .GetMethod(methodname, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(o, args);
         }
     }
 }

@@ -11,7 +11,7 @@ using Microsoft.Xna.Framework.Graphics;
 namespace Celeste.Mod.FenviZo {
     [CustomEntity("ZalrotrasDSides/FinaleChain")]
     public class FinaleChain : Solid {
-        public static int chainHeight => (int) linkImage.Height;
+        public static int linkHeight => (int) linkImage.Height;
         /// <summary>
         /// Static initializers read GFX.Game when the type is first used, so the game atlas must
         /// already be loaded.
@@ -27,7 +27,7 @@ namespace Celeste.Mod.FenviZo {
         public FinaleChain(Vector2 position, int height) : base(position, linkImage.Width, height, false) {
             // Truncates: a 20-pixel height with 8-pixel links gives 2 links, leaving the bottom 4
             // px solid but undrawn.
-            linkCount = height / chainHeight;
+            linkCount = height / linkHeight;
             OnDashCollide = OnDashed;
             Depth = 1000;
         }
@@ -43,28 +43,28 @@ namespace Celeste.Mod.FenviZo {
             base.Render();
             float amplitudeDecayConstant = 0.9f;
             float duration = 0.5f;
-            float amplitude = 0.6f;
+            float decayPerSecond = 0.6f;
             float linkHitTime = 0.05f;
             for (int i = 0; i < linkCount; i++) {
                 // Amplitude shrinks by 0.9 per link away from the hit, and each link starts 0.05 s
                 // later; two links away at kinkTime 0.35, hitTime is 0.25, the sine peaks at 1,
                 // and the offset is about 0.81 × 0.84 ≈ 0.68 link widths.
-                float linkHitTimeComparison = Math.Abs(i - linkHitIndex);
-                float hitAmplitude = linkImage.Width * (float) Math.Pow(amplitudeDecayConstant, linkHitTimeComparison);
-                float hitTime = Math.Max(kinkTime - linkHitTime * linkHitTimeComparison, 0f);
+                float linksFromHit = Math.Abs(i - linkHitIndex);
+                float hitAmplitude = linkImage.Width * (float) Math.Pow(amplitudeDecayConstant, linksFromHit);
+                float hitTime = Math.Max(kinkTime - linkHitTime * linksFromHit, 0f);
                 // On the frame of a fresh hit, kinkTime is exactly zero, so every link draws at
                 // rest.
                 float hitLocation = kinkTime == 0f ? 0f : (float) Math.Sin(hitTime * (Math.PI / duration)) * hitAmplitude;
                 // Damps the whole wobble by 0.6 per second of kinkTime, so it dies out without a
                 // stop condition.
-                float decayedHitLocation = (float) (hitLocation * Math.Pow(amplitude, kinkTime));
-                linkTexture.Draw(Position + i * Vector2.UnitY * chainHeight + Vector2.UnitX * decayedHitLocation);
+                float decayedHitLocation = (float) (hitLocation * Math.Pow(decayPerSecond, kinkTime));
+                linkTexture.Draw(Position + i * Vector2.UnitY * linkHeight + Vector2.UnitX * decayedHitLocation);
             }
         }
         private DashCollisionResults OnDashed(Player player, Vector2 direction) {
             // Integer division picks the link at the player's height; with 8-pixel links, a player
             // 20 px below the top hits link 2.
-            linkHitIndex = (int) ((player.Position.Y - Position.Y) / chainHeight);
+            linkHitIndex = (int) ((player.Position.Y - Position.Y) / linkHeight);
             kinkTime = 0;
             // Clamped so the count never goes negative; once it is zero, every later dash takes
             // the breaking branch.

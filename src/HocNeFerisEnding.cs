@@ -19,7 +19,7 @@ class HocNeFerisEnding : CutsceneEntity {
     private List<MTexture> textures;
     private List<BrokenImagePiece> pieces = [];
     private EventInstance music;
-    private bool hathBeenPurple;
+    private bool hasBeenPurple;
 
     public HocNeFerisEnding(bool fadeInOnSkip = true, bool endingChapterAfter = false) : base(fadeInOnSkip, endingChapterAfter) {
         textures = GetTextures();
@@ -34,9 +34,9 @@ class HocNeFerisEnding : CutsceneEntity {
     private List<MTexture> GetTextures() {
         var textures = new List<MTexture>();
         void Add(string path) {
-            MTexture temp = GFX.Game[path];
-            if (temp != null) {
-                textures.Add(temp);
+            MTexture texture = GFX.Game[path];
+            if (texture != null) {
+                textures.Add(texture);
             }
         }
         Add("hocneferis/room01");
@@ -89,7 +89,7 @@ class HocNeFerisEnding : CutsceneEntity {
         }
         
         // Find what pieces are broken and then make any pieces next to them break
-        Func<int, List<Point>> getPieceIndex = (i) => {
+        Func<int, List<Point>> getAdjacentPoints = (i) => {
             // Turns a list index back into grid coordinates using the same row-major layout as the
             // split.
             int row = i / columns;
@@ -121,7 +121,7 @@ class HocNeFerisEnding : CutsceneEntity {
                 BrokenImagePiece piece = pieces[i];
                 if (!piece.broken) {
                     // Get a list of the 4 adjacent pieces (if any)
-                    List<Point> adjacentPoints = getPieceIndex(i);
+                    List<Point> adjacentPoints = getAdjacentPoints(i);
                     BrokenImagePiece brokenPiece = getBreakingPiece(adjacentPoints);
                     if (brokenPiece != null) {
                         piece.BeginBreak();
@@ -157,10 +157,10 @@ class HocNeFerisEnding : CutsceneEntity {
         }
         // Once any non-black colour has shown, the backdrop never returns to black, so the music
         // being stopped or its time reading low cannot undo the fade.
-        if (!hathBeenPurple && color != Color.Black) {
-            hathBeenPurple = true;
+        if (!hasBeenPurple && color != Color.Black) {
+            hasBeenPurple = true;
         }
-        if (color == Color.Black && hathBeenPurple) {
+        if (color == Color.Black && hasBeenPurple) {
             color = Color.Purple;  
         }
         // Hard-coded to a 1920x1080 HUD area.

@@ -155,7 +155,7 @@ public class JobTests {
         Assert.Single(new[] { "sg_sea", "sg_core", "sg_summit", "sg_temple", "sg_summit2" }, host.Level.Session.GetFlag);
         Assert.Equal(1, Count("glitch_long"));
         Assert.Equal("c13r01", host.Level.Session.Level);
-        Assert.True(host.Level.Session.GetFlag(BadelinePreBattleCutscene.CutsceneFlag + "__a-00"));
+        Assert.True(host.Level.Session.GetFlag(BadelinePreBattleEvent.CutsceneFlag + "__a-00"));
     }
 
     [Fact]

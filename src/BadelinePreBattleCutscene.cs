@@ -70,8 +70,8 @@ namespace Celeste.Mod.FenviZo {
                 badeline = new BadelineBoss(player.Position + new Vector2(12f, -6f), new Vector2[0], 1, true, false, "", "", false);
                 level.Add(badeline);
                 badelineBasePosition = badeline.Position;
-                // The boss takes the place of the dummy. The dummy field is never assigned in the
-                // shown code.
+                // The boss takes the place of the dummy. The dummy field is never assigned, so this
+                // removes nothing.
                 level.Remove(dummy);
                 ParallelUniverseManager.SetRoomFGTiles(SceneAs<Level>(), 'A', false);
                 ParallelUniverseManager.RandomiseForceFlag(SceneAs<Level>(), force_flags);

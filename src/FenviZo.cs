@@ -5,7 +5,7 @@ using Monocle;
 
 namespace Celeste.Mod.FenviZo {
     /// <summary>
-    /// Per-session mod state. The shown code never reads or writes this field.
+    /// Per-session mod state. Nothing in the mod reads or writes this field.
     /// </summary>
     internal class FenviZoSession : EverestModuleSession {
         public int element = 0;

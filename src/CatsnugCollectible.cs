@@ -158,7 +158,7 @@ namespace Celeste.Mod.FenviZo
                     data.ID = ID;
 
                     Strawberry berry = new Strawberry(data, Position, new EntityID(level.Session.Level, ID));
-                    berry.Position = new Vector2(Position.X, Position.Y);
+                    berry.Position = Position;
                     level.Add(berry);
                 }
             }
